@@ -159,7 +159,15 @@ namespace DurableFunctionsMonitor.DotNetIsolated
 
         private static JsonNode ParseJson(string json)
         {
-            return json == null ? null : JsonNode.Parse(json);
+            try
+            {
+                return json == null ? null : JsonNode.Parse(json);
+            }
+            catch (JsonException)
+            {
+                // A failed instance's output is its error text
+                return JsonValue.Create(json);
+            }
         }
 
         private record StartRequest(string Name, string Id, JsonNode Data);
