@@ -1,7 +1,6 @@
-// A stand-in for the Azure Functions host, which can't be installed here: it plays the host's part and no more.
-// It reads the app folder (functions.metadata, host.json, local.settings.json), starts the worker, speaks FunctionRpc
-// with it, maps each HTTP trigger's route, binds the DurableTaskClient input, and serves an in-memory Durable Task
-// backend with a few orchestrators of its own. The backend keeps one store for every hub name.
+// A stand-in for the Azure Functions host, which can't be installed here: it reads the app folder, starts the worker,
+// speaks FunctionRpc with it, maps its HTTP routes, binds the DurableTaskClient and serves an in-memory Durable Task
+// backend, with a few orchestrators of its own. The backend keeps one store for every hub name.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
@@ -18,6 +17,7 @@ using Microsoft.DurableTask.Testing.Sidecar;
 using Microsoft.DurableTask.Testing.Sidecar.Grpc;
 using Microsoft.DurableTask.Worker;
 using Microsoft.Extensions.Options;
+using Case = AzureFunctionsRpcMessages.StreamingMessage.ContentOneofCase;
 using P = Microsoft.DurableTask.Protobuf;
 
 const int HttpPort = 7071, GrpcPort = 7072;
@@ -79,7 +79,7 @@ foreach (var (name, value) in settings)
 	// The environment the host is started with wins over the file
 	worker.Environment[name] = Environment.GetEnvironmentVariable(name) ?? (string)value;
 }
-using var workerProcess = Process.Start(worker);
+var workerProcess = Process.Start(worker);
 app.Lifetime.ApplicationStopping.Register(() => workerProcess.Kill(true));
 await app.WaitForShutdownAsync();
 
@@ -87,9 +87,7 @@ await app.WaitForShutdownAsync();
 async Task Invoke(HttpContext ctx, string functionId, string triggerName, JsonArray bindings)
 {
 	await WorkerChannel.Loaded.Task.WaitAsync(TimeSpan.FromSeconds(60));
-	var body = new MemoryStream();
-	await ctx.Request.Body.CopyToAsync(body);
-	var http = new RpcHttp { Method = ctx.Request.Method, Url = ctx.Request.GetDisplayUrl(), Body = new TypedData { Bytes = ByteString.CopyFrom(body.ToArray()) } };
+	var http = new RpcHttp { Method = ctx.Request.Method, Url = ctx.Request.GetDisplayUrl(), Body = new TypedData { Bytes = await ByteString.FromStreamAsync(ctx.Request.Body) } };
 	foreach (var (name, value) in ctx.Request.Headers)
 	{
 		http.NullableHeaders[name] = new NullableString { Value = value.ToString() };
@@ -111,7 +109,7 @@ async Task Invoke(HttpContext ctx, string functionId, string triggerName, JsonAr
 	if (response.Result.Status != 1)
 	{
 		ctx.Response.StatusCode = 500;
-		await ctx.Response.WriteAsync(response.Result.Exception?.Message ?? "The invocation failed");
+		await ctx.Response.WriteAsync(response.Result.Exception?.Message ?? "");
 		return;
 	}
 	var result = response.ReturnValue?.Http ?? new RpcHttp();
@@ -128,9 +126,9 @@ async Task Invoke(HttpContext ctx, string functionId, string triggerName, JsonAr
 /// </summary>
 class WorkerChannel : FunctionRpc.FunctionRpcBase
 {
-	public static readonly TaskCompletionSource Loaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-	private static readonly ConcurrentDictionary<string, TaskCompletionSource<InvocationResponse>> Pending = new ConcurrentDictionary<string, TaskCompletionSource<InvocationResponse>>();
-	private static readonly SemaphoreSlim WriteLock = new SemaphoreSlim(1);
+	public static readonly TaskCompletionSource Loaded = new(TaskCreationOptions.RunContinuationsAsynchronously);
+	private static readonly ConcurrentDictionary<string, TaskCompletionSource<InvocationResponse>> Pending = new();
+	private static readonly SemaphoreSlim WriteLock = new(1);
 	private static IServerStreamWriter<StreamingMessage> stream;
 	public static string AppDir;
 	public static JsonArray Functions;
@@ -140,7 +138,7 @@ class WorkerChannel : FunctionRpc.FunctionRpcBase
 	/// </summary>
 	public static async Task<InvocationResponse> Invoke(InvocationRequest request)
 	{
-		var response = new TaskCompletionSource<InvocationResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+		TaskCompletionSource<InvocationResponse> response = new(TaskCreationOptions.RunContinuationsAsynchronously);
 		Pending[request.InvocationId] = response;
 		await Send(new StreamingMessage { InvocationRequest = request });
 		return await response.Task;
@@ -170,15 +168,15 @@ class WorkerChannel : FunctionRpc.FunctionRpcBase
 		{
 			switch (message.ContentCase)
 			{
-				case StreamingMessage.ContentOneofCase.StartStream:
+				case Case.StartStream:
 					stream = responseStream;
-					await Send(new StreamingMessage { WorkerInitRequest = new WorkerInitRequest { HostVersion = "4.0.0", WorkerDirectory = AppDir, FunctionAppDirectory = AppDir } });
+					await Send(new StreamingMessage { WorkerInitRequest = new WorkerInitRequest() });
 					break;
-				case StreamingMessage.ContentOneofCase.WorkerInitResponse:
+				case Case.WorkerInitResponse:
 					foreach (var function in Functions)
 					{
 						var name = (string)function["name"];
-						var metadata = new RpcFunctionMetadata { Name = name, FunctionId = name, Directory = AppDir, ScriptFile = (string)function["scriptFile"], EntryPoint = (string)function["entryPoint"], Language = (string)function["language"] };
+						var metadata = new RpcFunctionMetadata { Name = name, FunctionId = name, Directory = AppDir, ScriptFile = (string)function["scriptFile"], EntryPoint = (string)function["entryPoint"] };
 						foreach (var binding in function["bindings"].AsArray())
 						{
 							metadata.Bindings[(string)binding["name"]] = new BindingInfo { Type = (string)binding["type"], Direction = (string)binding["direction"] == "Out" ? 1 : 0 };
@@ -186,24 +184,11 @@ class WorkerChannel : FunctionRpc.FunctionRpcBase
 						await Send(new StreamingMessage { FunctionLoadRequest = new FunctionLoadRequest { FunctionId = name, Metadata = metadata } });
 					}
 					break;
-				case StreamingMessage.ContentOneofCase.FunctionLoadResponse:
-					if (message.FunctionLoadResponse.Result.Status != 1)
-					{
-						Console.Error.WriteLine($"Loading {message.FunctionLoadResponse.FunctionId} failed: {message.FunctionLoadResponse.Result.Exception?.Message}");
-					}
-					if (++loaded == Functions.Count)
-					{
-						Loaded.TrySetResult();
-					}
+				case Case.FunctionLoadResponse when ++loaded == Functions.Count:
+					Loaded.TrySetResult();
 					break;
-				case StreamingMessage.ContentOneofCase.InvocationResponse:
-					if (Pending.TryRemove(message.InvocationResponse.InvocationId, out var response))
-					{
-						response.SetResult(message.InvocationResponse);
-					}
-					break;
-				case StreamingMessage.ContentOneofCase.RpcLog when message.RpcLog.Level >= 4:
-					Console.Error.WriteLine($"[worker] {message.RpcLog.Message} {message.RpcLog.Exception?.Message}");
+				case Case.InvocationResponse when Pending.TryRemove(message.InvocationResponse.InvocationId, out var response):
+					response.SetResult(message.InvocationResponse);
 					break;
 			}
 		}
@@ -215,7 +200,7 @@ class WorkerChannel : FunctionRpc.FunctionRpcBase
 /// </summary>
 class RecordingOrchestrationService : InMemoryOrchestrationService, IOrchestrationService
 {
-	public readonly ConcurrentDictionary<string, List<DurableTask.Core.History.HistoryEvent>> History = new ConcurrentDictionary<string, List<DurableTask.Core.History.HistoryEvent>>();
+	public readonly ConcurrentDictionary<string, List<DurableTask.Core.History.HistoryEvent>> History = new();
 
 	/// <summary>
 	/// Records the instance's events, then saves its state as the base service does.
