@@ -72,7 +72,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 			// Arguments are positional: index i is the i-th parameter of the target method. Every
 			// cast below depends on that order, so reordering or adding a parameter on a handler
 			// must be mirrored in its branch, or the cast throws InvalidCastException.
-			var keys = functionInputs.Values;
+			var arguments = functionInputs.Values;
 
 			// Entry points are compared ordinally, so a change of case or namespace in a handler
 			// method stops it being matched.
@@ -87,10 +87,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.ServeDfMonStatics
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(string)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(string)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				// Assigning the response here is what sends it back to the caller; without it the
 				// request gets no handler output.
@@ -105,10 +105,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// parameters rather than from the route.
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmAboutFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(string)keys[1],
-					(string)keys[2],
-					(Microsoft.Azure.Functions.Worker.FunctionContext)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(string)arguments[1],
+					(string)arguments[2],
+					(Microsoft.Azure.Functions.Worker.FunctionContext)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -121,10 +121,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// supplied by the client binding.
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmCleanEntityStorageFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -135,10 +135,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmDeleteTaskHubFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -150,7 +150,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// Takes only the request, so the function has a single bound input.
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetEasyAuthConfigFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0]					
 				);
 				result.Value = invocationResult;
 			}
@@ -161,9 +161,9 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetFunctionMap
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(string)keys[1],
-					(string)keys[2]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(string)arguments[1],
+					(string)arguments[2]					
 				);
 				result.Value = invocationResult;
 			}
@@ -174,11 +174,11 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetIdSuggestionsFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3],
-					(string)keys[4]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3],
+					(string)arguments[4]					
 				);
 				result.Value = invocationResult;
 			}
@@ -189,9 +189,9 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetConnectionInfoFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(string)keys[1],
-					(string)keys[2]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(string)arguments[1],
+					(string)arguments[2]					
 				);
 				result.Value = invocationResult;
 			}
@@ -204,11 +204,11 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// the activator, so no state is shared between branches.
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3],
-					(string)keys[4]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3],
+					(string)arguments[4]					
 				);
 				result.Value = invocationResult;
 			}
@@ -219,11 +219,11 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationHistoryFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3],
-					(string)keys[4]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3],
+					(string)arguments[4]					
 				);
 				result.Value = invocationResult;
 			}
@@ -234,10 +234,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmStartNewOrchestrationFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -250,12 +250,12 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// four strings.
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmPostOrchestrationFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3],
-					(string)keys[4],
-					(string)keys[5]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3],
+					(string)arguments[4],
+					(string)arguments[5]					
 				);
 				result.Value = invocationResult;
 			}
@@ -266,12 +266,12 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationTabMarkupFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3],
-					(string)keys[4],
-					(string)keys[5]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3],
+					(string)arguments[4],
+					(string)arguments[5]					
 				);
 				result.Value = invocationResult;
 			}
@@ -282,10 +282,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationsFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -296,10 +296,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmPurgeHistoryFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(Microsoft.DurableTask.Client.DurableTaskClient)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -310,10 +310,10 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmServeStaticsFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0],
-					(string)keys[1],
-					(string)keys[2],
-					(string)keys[3]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
+					(string)arguments[1],
+					(string)arguments[2],
+					(string)arguments[3]					
 				);
 				result.Value = invocationResult;
 			}
@@ -325,7 +325,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// Takes only the request, like the auth-config handler.
 				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetTaskHubNamesFunction
 				(
-					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)keys[0]					
+					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0]					
 				);
 				result.Value = invocationResult;
 			}
