@@ -85,7 +85,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				// The invocation result is fetched before the await and filled afterwards; the
 				// HTTP output comes from this value, not from the method's return.
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.ServeDfMonStatics
+				var invocationResult = await instance.ServeDfMonStatics
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(string)arguments[1],
@@ -103,7 +103,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				// The fourth argument is the invocation context itself, bound from the function's
 				// parameters rather than from the route.
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmAboutFunction
+				var invocationResult = await instance.DfmAboutFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(string)arguments[1],
@@ -119,7 +119,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				// Handlers that use Durable Task get a DurableTaskClient in the second position,
 				// supplied by the client binding.
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmCleanEntityStorageFunction
+				var invocationResult = await instance.DfmCleanEntityStorageFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -133,7 +133,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.DeleteTaskHub"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.DeleteTaskHub);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmDeleteTaskHubFunction
+				var invocationResult = await instance.DfmDeleteTaskHubFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -148,7 +148,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.EasyAuthConfig);
 				var result = context.GetInvocationResult();
 				// Takes only the request, so the function has a single bound input.
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetEasyAuthConfigFunction
+				var invocationResult = await instance.DfmGetEasyAuthConfigFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0]					
 				);
@@ -159,7 +159,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.FunctionMap"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.FunctionMap);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetFunctionMap
+				var invocationResult = await instance.DfmGetFunctionMap
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(string)arguments[1],
@@ -172,7 +172,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.IdSuggestions"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.IdSuggestions);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetIdSuggestionsFunction
+				var invocationResult = await instance.DfmGetIdSuggestionsFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -187,7 +187,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.ManageConnection"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.ManageConnection);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetConnectionInfoFunction
+				var invocationResult = await instance.DfmGetConnectionInfoFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(string)arguments[1],
@@ -202,7 +202,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				// Orchestration exposes several entry points; each call gets a new instance from
 				// the activator, so no state is shared between branches.
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationFunction
+				var invocationResult = await instance.DfmGetOrchestrationFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -217,7 +217,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.Orchestration"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.Orchestration);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationHistoryFunction
+				var invocationResult = await instance.DfmGetOrchestrationHistoryFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -232,7 +232,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.Orchestration"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.Orchestration);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmStartNewOrchestrationFunction
+				var invocationResult = await instance.DfmStartNewOrchestrationFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -248,7 +248,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var result = context.GetInvocationResult();
 				// This entry point and the tab-markup one take six inputs: request, client and
 				// four strings.
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmPostOrchestrationFunction
+				var invocationResult = await instance.DfmPostOrchestrationFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -264,7 +264,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.Orchestration"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.Orchestration);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationTabMarkupFunction
+				var invocationResult = await instance.DfmGetOrchestrationTabMarkupFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -280,7 +280,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.Orchestrations"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.Orchestrations);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetOrchestrationsFunction
+				var invocationResult = await instance.DfmGetOrchestrationsFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -294,7 +294,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.PurgeHistory"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.PurgeHistory);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmPurgeHistoryFunction
+				var invocationResult = await instance.DfmPurgeHistoryFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(Microsoft.DurableTask.Client.DurableTaskClient)arguments[1],
@@ -308,7 +308,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var targetType = types["DurableFunctionsMonitor.DotNetIsolated.ServeStatics"];
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.ServeStatics);
 				var result = context.GetInvocationResult();
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmServeStaticsFunction
+				var invocationResult = await instance.DfmServeStaticsFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0],
 					(string)arguments[1],
@@ -323,7 +323,7 @@ namespace durablefunctionsmonitor.dotnetisolated
 				var instance = (_functionActivator.CreateInstance(targetType, context) as DurableFunctionsMonitor.DotNetIsolated.TaskHubNames);
 				var result = context.GetInvocationResult();
 				// Takes only the request, like the auth-config handler.
-				var invocationResult = (Microsoft.Azure.Functions.Worker.Http.HttpResponseData)await instance.DfmGetTaskHubNamesFunction
+				var invocationResult = await instance.DfmGetTaskHubNamesFunction
 				(
 					(Microsoft.Azure.Functions.Worker.Http.HttpRequestData)arguments[0]					
 				);

@@ -18,7 +18,7 @@ namespace durablefunctionsmonitor.dotnetisolated
         {
             try
             {
-                ((WorkerExtensionStartup)new Microsoft.Azure.Functions.Worker.Extensions.DurableTask.DurableTaskExtensionStartup()).Configure(applicationBuilder);
+                new Microsoft.Azure.Functions.Worker.Extensions.DurableTask.DurableTaskExtensionStartup().Configure(applicationBuilder);
             }
             catch (Exception e)
             {
