@@ -66,7 +66,7 @@ namespace DurableFunctionsMonitor.DotNetIsolated
 				return req.CreateResponse(HttpStatusCode.BadRequest);
 			}
 
-			var instanceId = await durableClient.ScheduleNewOrchestrationInstanceAsync(request?.Name, request?.Data, new Microsoft.DurableTask.StartOrchestrationOptions(request.Id));
+			var instanceId = await durableClient.ScheduleNewOrchestrationInstanceAsync(request.Name, request.Data, new Microsoft.DurableTask.StartOrchestrationOptions(request.Id));
 			return await req.ReturnJson(new { instanceId });
 		}
 
@@ -86,7 +86,7 @@ namespace DurableFunctionsMonitor.DotNetIsolated
 			switch (action)
 			{
 				case "terminate":
-					await durableClient.TerminateInstanceAsync(instanceId, (object)request?.Reason);
+					await durableClient.TerminateInstanceAsync(instanceId, request?.Reason);
 					break;
 				case "raise-event":
 					await durableClient.RaiseEventAsync(instanceId, request?.Name, request?.Data);

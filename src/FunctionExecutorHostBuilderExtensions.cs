@@ -6,7 +6,7 @@ using Microsoft.Azure.Functions.Worker.Extensions.Abstractions;
 namespace durablefunctionsmonitor.dotnetisolated 
 {
 	/// <summary>
-	/// Startup registration for the dispatcher above.
+	/// Startup registration for <see cref="DirectFunctionExecutor" />.
 	/// </summary>
 	public static class FunctionExecutorHostBuilderExtensions 
 	{
